@@ -1,0 +1,134 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Drawing;
+using System.Threading;
+using System.Timers;
+using System.Windows.Forms;
+using System.Threading.Tasks;
+
+namespace MarketDataEngine
+{
+     /// <summary>
+     /// Runs a dedicated background thread with its own message loop and a hidden window, so timer
+     /// ticks and scheduled work run off the UI thread.
+     /// </summary>
+     class MarketDataThread
+    {
+        private Thread _thread = null;
+        private Control _ctl = null;
+        private AutoResetEvent _evThreadReady;
+
+        public delegate void OnTimerDelegate();
+        public event OnTimerDelegate OnTimer;
+
+        private System.Timers.Timer _timer;
+        public int TimerInterval { get { return (int)_timer.Interval; } set { _timer.Interval = (double)value; } }
+
+        TaskScheduler _tskScheduler;
+
+        SynchronizationContext _synchContext;
+
+        public System.Concurrency.ControlScheduler ControlScheduler
+        {
+            get
+            {
+                return new System.Concurrency.ControlScheduler(_ctl);
+            }
+        }
+
+        public TaskScheduler TskScheduler { get { return _tskScheduler; } }
+
+        public SynchronizationContext SynchContext { get { return _synchContext; } }
+
+        public MarketDataThread()
+        {
+            _evThreadReady = new AutoResetEvent(false);
+
+            _thread = new Thread(ThreadProc);
+            _thread.Name = "MarketData";
+            _thread.IsBackground = true;
+            _thread.Start();
+
+            // wait until everything is ready for dispatchig
+            _evThreadReady.WaitOne();
+            _evThreadReady.Close();
+            _evThreadReady = null;
+
+            _timer = new System.Timers.Timer(1000);
+            // Marshals Elapsed through the hidden window, so the handler runs on the market data
+            // thread and not on a pool thread.
+            _timer.SynchronizingObject = (ISynchronizeInvoke)_ctl;
+            // One-shot timer, re-armed after each handler, so a slow calculation delays the next
+            // tick instead of stacking ticks.
+            _timer.AutoReset = false;
+            _timer.Elapsed += new ElapsedEventHandler(m_timer_Elapsed);
+            _timer.Start();
+        }
+
+        public void StopTimer()
+        {
+            lock (_timer)
+                _timer.Stop();
+        }
+
+        public void StartTimer()
+        {
+            lock (_timer)
+                _timer.Start();
+        }
+
+        public bool Stopped { get { return !_timer.Enabled; } }
+
+        void m_timer_Elapsed(object sender, ElapsedEventArgs e)
+        {
+            lock (_timer)
+            {
+                // do something to underlying security.
+                // call event on subscribers
+                if (OnTimer != null)
+                    OnTimer();
+
+                // restart the timer
+                _timer.Start();
+            }
+        }
+
+        // We want to create a Win32 Message Queue and pump externally to the UI
+        // So we need to create a hidden CothrolWindow
+        private Control createHiddenWindow()
+        {
+            Control ctl = new Control();
+            ctl.Visible = false;
+            ctl.Size = new System.Drawing.Size(0, 0);
+            // Reading Handle forces the window to be created on this thread, binding its messages
+            // to this thread's loop.
+            IntPtr h = ctl.Handle; // create window 
+            return ctl;
+        }
+
+        private void ThreadProc()
+        {
+            _ctl = createHiddenWindow();
+
+            try
+            {
+                // These objects are related to the calling thread.
+                // When the current thread dies, they don't work anymore
+                _synchContext = SynchronizationContext.Current;
+                // Application.Run installs the Windows Forms synchronization context once the
+                // hidden window exists, so this scheduler posts work to this thread.
+                _tskScheduler = TaskScheduler.FromCurrentSynchronizationContext();
+          
+                _evThreadReady.Set();
+
+                // turn over to Winforms
+                Application.Run();
+            }
+            finally
+            {
+                _ctl.Dispose();
+            }
+        }
+    }
+}
