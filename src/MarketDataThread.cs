@@ -29,11 +29,11 @@ namespace MarketDataEngine
 
         SynchronizationContext _synchContext;
 
-        public System.Concurrency.ControlScheduler ControlScheduler
+        public System.Reactive.Concurrency.ControlScheduler ControlScheduler
         {
             get
             {
-                return new System.Concurrency.ControlScheduler(_ctl);
+                return new System.Reactive.Concurrency.ControlScheduler(_ctl);
             }
         }
 
@@ -115,9 +115,10 @@ namespace MarketDataEngine
             {
                 // These objects are related to the calling thread.
                 // When the current thread dies, they don't work anymore
+                // The context posts through the hidden window, so this scheduler runs work on this
+                // thread (Mono's Windows Forms context would post to the first UI thread instead).
+                SynchronizationContext.SetSynchronizationContext(new ControlSynchronizationContext(_ctl));
                 _synchContext = SynchronizationContext.Current;
-                // Application.Run installs the Windows Forms synchronization context once the
-                // hidden window exists, so this scheduler posts work to this thread.
                 _tskScheduler = TaskScheduler.FromCurrentSynchronizationContext();
           
                 _evThreadReady.Set();
@@ -128,6 +129,31 @@ namespace MarketDataEngine
             finally
             {
                 _ctl.Dispose();
+            }
+        }
+
+        private class ControlSynchronizationContext : SynchronizationContext
+        {
+            private Control _ctl;
+
+            public ControlSynchronizationContext(Control ctl)
+            {
+                _ctl = ctl;
+            }
+
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                _ctl.BeginInvoke(d, state);
+            }
+
+            public override void Send(SendOrPostCallback d, object state)
+            {
+                _ctl.Invoke(d, state);
+            }
+
+            public override SynchronizationContext CreateCopy()
+            {
+                return this;
             }
         }
     }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Concurrency;
+using System.Reactive.Concurrency;
+using System.Reactive.Linq;
 using System.ComponentModel;
 using System.Data;
 using System.Diagnostics;
@@ -39,7 +40,7 @@ namespace MarketDataEngine
                 return null;
         }
 
-        private IScheduler _observeScheduler = System.Concurrency.Scheduler.Dispatcher;
+        private IScheduler _observeScheduler = new DispatcherScheduler(System.Windows.Threading.Dispatcher.CurrentDispatcher);
 
         private enum CALInstrumentCategory
         {
@@ -384,7 +385,7 @@ namespace MarketDataEngine
 
                     // The index is captured by the lambda and keeps rising across callbacks; Take
                     // stops the stream once barsBack bars have arrived.
-                    history.SubscribeOn(System.Concurrency.Scheduler.ThreadPool).
+                    history.SubscribeOn(System.Reactive.Concurrency.Scheduler.ThreadPool).
                     ObserveOn(_observeScheduler).
                     Take(barsBack).
                     Subscribe(
@@ -442,7 +443,7 @@ namespace MarketDataEngine
             // The caller owns the returned handle; these streams are not counted in the
             // subscription table and are not rebuilt on reconnect.
             var stream = mdp.GetFullQuoteStream(symbols);
-            IDisposable fq = stream.SubscribeOn(System.Concurrency.Scheduler.ThreadPool)
+            IDisposable fq = stream.SubscribeOn(System.Reactive.Concurrency.Scheduler.ThreadPool)
                 .ObserveOn(_observeScheduler)
                 .Subscribe(q =>
                 {
@@ -477,7 +478,7 @@ namespace MarketDataEngine
         IDisposable subscribe(string symbol)
         {
             var stream = mdp.GetFullQuoteStream(new string[] { symbol });
-            IDisposable d = stream.SubscribeOn(System.Concurrency.Scheduler.ThreadPool).ObserveOn(_observeScheduler).Subscribe(
+            IDisposable d = stream.SubscribeOn(System.Reactive.Concurrency.Scheduler.ThreadPool).ObserveOn(_observeScheduler).Subscribe(
                 q =>
                 {
                     updateMarketData(q);
