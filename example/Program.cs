@@ -65,20 +65,23 @@ namespace Example
         {
             PositionsDataSet.UnderliersRow ur = s_engine.DataSet.GetUnderlierBySymbol(s_symbol);
             var options = s_engine.DataSet.Options.Where(r => r.USYMBOL == s_symbol).ToList();
-            if (ur.IsNull("Hst_Volatility") || ur.IsNull("VIX_Volatility") || options.Any(r => r.IsNull("TV")))
+            if (options.Any(r => r.IsNull("TV")))
                 return;
             MarketDataReader.Ticked -= passFinished;
 
-            Console.WriteLine("{0} last {1:F2}  historical volatility {2:F4}  VIX {3:F4}",
-                s_symbol, ur.Last, ur.Hst_Volatility, ur.VIX_Volatility);
+            // An underlier without history has no historical volatility, and one without two
+            // expirations more than a week out has no VIX.
+            Console.WriteLine("{0} last {1:F2}  historical volatility {2}  VIX {3}", s_symbol, ur.Last,
+                ur.IsNull("Hst_Volatility") ? "n/a" : ur.Hst_Volatility.ToString("F4"),
+                ur.IsNull("VIX_Volatility") ? "n/a" : ur.VIX_Volatility.ToString("F4"));
             Console.WriteLine("{0,-18} {1,8} {2,8} {3,8} {4,8} {5,8}", "option", "bid", "ask", "TV", "vol", "delta");
             foreach (PositionsDataSet.OptionsRow r in options)
                 Console.WriteLine("{0,-18} {1,8:F2} {2,8:F2} {3,8:F2} {4,8:F4} {5,8:F4}",
                     r.SYMBOL, r.Bid, r.Ask, r.TV, r.Volatility, r.Delta);
 
-            // A call spread of the second expiration: long the call nearest the money, short the next one up.
+            // A call spread of the last expiration: long the call at or above the money, short the next one up.
             var calls = options.Where(r => r.OTYPE == (int)OptionType.Call)
-                .GroupBy(r => r.EXPIRATION).OrderBy(g => g.Key).ElementAt(1)
+                .GroupBy(r => r.EXPIRATION).OrderBy(g => g.Key).Last()
                 .OrderBy(r => r.STRIKE).SkipWhile(r => r.STRIKE < ur.Last).Take(2).ToList();
             Spread spread = new Spread();
             spread.Legs.Add(new Spread.Leg(InstrumentType.Option, calls[0], 1));
@@ -97,8 +100,11 @@ namespace Example
                 var calls = (System.Collections.Generic.List<PositionsDataSet.OptionsRow>)e.Tag;
                 Console.WriteLine("P&L of long {0} / short {1}, per spread:", calls[0].SYMBOL, calls[1].SYMBOL);
                 Console.WriteLine("{0,8} {1,10} {2,12}", "price", "now", "settlement");
-                foreach (float x in new float[] { 90, 95, 100, 105, 110, 115 })
+                foreach (double step in new double[] { 0.9, 0.95, 1, 1.05, 1.1, 1.15 })
+                {
+                    float x = (float)(calls[0].STRIKE * step);
                     Console.WriteLine("{0,8:F2} {1,10:F2} {2,12:F2}", x, e.Data.FindY(x, 0), e.Data.FindY(x, 1));
+                }
                 s_exitCode = 0;
             }
             s_engine.Stop();
