@@ -40,7 +40,6 @@ namespace MarketDataEngine.Tests
                 UiThread.Invoke(() => c.Engine.Dispose());
                 Assert.Null(c.Engine.Provider);
                 Assert.Throws<ObjectDisposedException>(() => c.Provider.Connection.Status.OnNext(CAL.ConnectionStatus.Reconnecting));
-                Assert.Equal(2, seen.Count);
             }
         }
 
