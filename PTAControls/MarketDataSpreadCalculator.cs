@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Data;
 
 namespace PTAControls
 {
@@ -34,8 +35,10 @@ namespace PTAControls
                     bool quoted = true;
                     foreach (Spread.Leg leg in spread.Legs)
                     {
+                        // A leg whose row a chain reload removed counts as a leg without a quote.
                         PositionsDataSet.QuoteRow row = (PositionsDataSet.QuoteRow)leg.DataRow;
-                        if (row.IsBidNull() || row.IsAskNull())
+                        if (row.RowState == DataRowState.Detached || row.RowState == DataRowState.Deleted
+                            || row.IsBidNull() || row.IsAskNull())
                         {
                             quoted = false;
                             break;

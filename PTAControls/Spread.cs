@@ -5,7 +5,8 @@ namespace PTAControls
 {
     /// <summary>
     /// A position of one or more legs. Bid and Ask are the spread's natural prices, set by
-    /// MarketDataSpreadCalculator.Tick while the spread is added there; null while a leg has no quote.
+    /// MarketDataSpreadCalculator.Tick while the spread is added there; null while a leg has no quote
+    /// or its row is no longer in its table.
     /// </summary>
     public class Spread
     {

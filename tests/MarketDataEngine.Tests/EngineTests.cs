@@ -180,6 +180,13 @@ namespace MarketDataEngine.Tests
                     Assert.Equal(call.Bid - shortCall.Ask, spread.Bid.Value, 1e-9);
                     Assert.Null(unpriced.Bid);
                     Assert.True(passes > 0);
+
+                    // The spread outlives its chain: after a reload the passes go on and it has no prices.
+                    c.Load("IDX");
+                    c.SubscribeChain("IDX");
+                    int reloaded = passes;
+                    Assert.True(UiThread.WaitUntil(() => passes > reloaded + 3 && spread.Ask == null), "the passes stopped");
+                    Assert.Null(spread.Bid);
                 }
                 finally
                 {
