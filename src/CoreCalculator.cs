@@ -22,6 +22,8 @@ namespace MarketDataEngine
         PricingModelId _model;
         double _stockPrice;
         object bEnabled = false;
+        // bEnabled is replaced on each change, so it can't be the lock itself.
+        readonly object _enabledLock = new object();
         PositionsDataSet dataSet;
         SynchronizationContext m_outputSynchContext = null;
 
@@ -46,7 +48,7 @@ namespace MarketDataEngine
 
         public void Start()
         {
-            lock (bEnabled)
+            lock (_enabledLock)
             {
                 bEnabled = true;
                 _needRecalc = true;
@@ -55,7 +57,7 @@ namespace MarketDataEngine
 
         public void Tick(string symbol, IEnumerable<string> OptionSymbols)
         {
-            lock (bEnabled)
+            lock (_enabledLock)
             {
                 object stockValue;
 
@@ -82,7 +84,7 @@ namespace MarketDataEngine
 
         public void Stop()
         {
-            lock (bEnabled)
+            lock (_enabledLock)
             {
                 bEnabled = false;
                 StockPrice = 0;

@@ -327,9 +327,13 @@ namespace MarketDataEngine
         }
         protected virtual void Dispose(bool disposing)
         {
-            // Runs from the finalizer as well, so the wrapper is disposed whether or not Dispose
-            // was called.
-            wrapper.Dispose();
+            // From the finalizer the wrapper may be gone or finalized already: it has its own
+            // finalizer.
+            if (disposing)
+            {
+                m_thread.StopTimer();
+                wrapper.Dispose();
+            }
         }
 
         #endregion IDisposable Members

@@ -135,9 +135,10 @@ namespace MarketDataEngine
         }
 
         /// <summary>
-        /// Returns false when the symbol is empty, there is no nonzero last price, or the underlier
-        /// is missing. On success, data holds dates.Length sets of data.Points points, each with x
-        /// as the asset price, y as the requested measure and z as the target date as an OLE date.
+        /// Returns false when the symbol is empty, there is no nonzero last price, the underlier
+        /// is missing, or a leg has no volatility of its own yet. On success, data holds
+        /// dates.Length sets of data.Points points, each with x as the asset price, y as the
+        /// requested measure and z as the target date as an OLE date.
         /// </summary>
         public bool Calculate(string CurrentSymbol, DateTime[] dates, Spread[] arrSpreads, GraphData data)
         {
@@ -249,6 +250,7 @@ namespace MarketDataEngine
         {
             // OCS is passed by value, so per-leg attribute and volatility changes made here never
             // reach the caller's struct.
+            bool unquoted = false;
             foreach (Spread spread in arr)
             {
                 foreach (Spread.Leg leg in spread.Legs)
@@ -267,8 +269,9 @@ namespace MarketDataEngine
                         if (OCS.DaysToSettlement < 0)
                             continue;
 
-                        // set volatility
-                        _setOptionVolatility(optRow, ref OCS);
+                        // set volatility; an option without one yet leaves no graph
+                        if (!_setOptionVolatility(optRow, ref OCS))
+                            return false;
 
                         OCClass2010.OptionsComplex_BL(ref OCS);
 
@@ -291,9 +294,9 @@ namespace MarketDataEngine
                         }
                         else
                         {
-                            // A missing quote on any leg zeroes the PnL accumulated so far, but
-                            // later legs still add to it.
-                            results.PnL = 0;
+                            // A missing quote on any leg leaves the whole PnL at zero, whatever
+                            // the order of the legs.
+                            unquoted = true;
                         }
                     }
                     else if (leg.Instrument == InstrumentType.Stock)
@@ -313,11 +316,14 @@ namespace MarketDataEngine
                         }
                         else
                         {
-                            results.PnL = 0;
+                            unquoted = true;
                         }
                     }
                 }
             }
+
+            if (unquoted)
+                results.PnL = 0;
 
             return true;
         }
@@ -487,10 +493,11 @@ namespace MarketDataEngine
         {
             switch (this.Model)
             {
-                // Only Black-Scholes-Merton sets ModelType. Any other model leaves the struct's
-                // existing value in place.
                 case PricingModelId.BlackScholesMerton:
                     OCS.ModelType = OptionsComplex2010.Constants.OC_MODEL_BLACK_SCHOLES;
+                    break;
+                case PricingModelId.Binomial:
+                    OCS.ModelType = OptionsComplex2010.Constants.OC_MODEL_BINOMIAL;
                     break;
             }
         }
@@ -500,7 +507,8 @@ namespace MarketDataEngine
         /// </summary>
         /// <param name="r">The row.</param>
         /// <param name="OCS">The options complex structure.</param>
-        private void _setOptionVolatility(PositionsDataSet.OptionsRow r, ref OptionsComplexStruct OCS)
+        /// <returns>False when the option has no volatility of its own yet.</returns>
+        private bool _setOptionVolatility(PositionsDataSet.OptionsRow r, ref OptionsComplexStruct OCS)
         {
             switch (this.OptionVolatilityType)
             {
@@ -517,7 +525,7 @@ namespace MarketDataEngine
                     // no vol for this option yet.
                     if (r.IsVolatilityNull() || r.Volatility == -999)
                     {
-                        return;
+                        return false;
                     }
                     
                     OCS.Volatility = r.Volatility;
@@ -531,6 +539,7 @@ namespace MarketDataEngine
                 // 0.18.
                 OCS.Volatility = OCS.Volatility + OCS.Volatility * this.TrimVolatilityPercent / 100;                
             }
+            return true;
         }
 
         private double _interestRate;

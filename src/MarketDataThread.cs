@@ -23,6 +23,9 @@ namespace MarketDataEngine
         public event OnTimerDelegate OnTimer;
 
         private System.Timers.Timer _timer;
+        // The one-shot timer is disabled from each elapse until it is re-armed, so its Enabled
+        // doesn't tell whether StopTimer was called.
+        private bool _stopped = false;
         public int TimerInterval { get { return (int)_timer.Interval; } set { _timer.Interval = (double)value; } }
 
         TaskScheduler _tskScheduler;
@@ -69,28 +72,39 @@ namespace MarketDataEngine
         public void StopTimer()
         {
             lock (_timer)
+            {
+                _stopped = true;
                 _timer.Stop();
+            }
         }
 
         public void StartTimer()
         {
             lock (_timer)
+            {
+                _stopped = false;
                 _timer.Start();
+            }
         }
 
-        public bool Stopped { get { return !_timer.Enabled; } }
+        public bool Stopped { get { return _stopped; } }
 
         void m_timer_Elapsed(object sender, ElapsedEventArgs e)
         {
             lock (_timer)
             {
+                // a tick queued before StopTimer does nothing
+                if (_stopped)
+                    return;
+
                 // do something to underlying security.
                 // call event on subscribers
                 if (OnTimer != null)
                     OnTimer();
 
-                // restart the timer
-                _timer.Start();
+                // restart the timer, unless a subscriber stopped it during the tick
+                if (!_stopped)
+                    _timer.Start();
             }
         }
 

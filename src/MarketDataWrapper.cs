@@ -113,12 +113,12 @@ namespace MarketDataEngine
         }
 
         /// <summary>
-        /// Only the first call does any work, because mdp is set to null afterwards; this path also
-        /// runs from the finalizer.
+        /// Only the first call does any work, because mdp is set to null afterwards; from the
+        /// finalizer it does none, as the watcher and the provider may be gone or finalized.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
-            if (mdp != null)
+            if (disposing && mdp != null)
             {
                 _connectionWatcher.Dispose();
                 mdp.Dispose();
@@ -227,8 +227,8 @@ namespace MarketDataEngine
             if (_pendingTokenSource != null && !_pendingTokenSource.IsCancellationRequested)
                 _pendingTokenSource.Cancel();
 
-            // Waiting here blocks the calling thread until the earlier load's completion task
-            // finishes, and that includes its timeout.
+            // The earlier load's completion task ends as soon as it sees the cancel, without
+            // waiting for its add step, which may be queued on this very thread.
             if (_pendingTask != null)
                 _pendingTask.Wait();
 
@@ -256,10 +256,13 @@ namespace MarketDataEngine
                     }
                 }
 
-                // Clearing these after the event means a later LoadChain call finds nothing
-                // pending to cancel or wait on.
-                _pendingTask = null;
-                _pendingTokenSource = null;
+                // Cleared only while this load is still the pending one: a cancelled load's
+                // continuation runs after the next LoadChain has stored its own.
+                if (_pendingTokenSource == cts)
+                {
+                    _pendingTask = null;
+                    _pendingTokenSource = null;
+                }
 
             }, UIScheduler); // runs on UI thread
         }
@@ -326,8 +329,9 @@ namespace MarketDataEngine
                 {
                     // WaitAll covers both the gather task and the UI-thread add step, so the
                     // timeout bounds the whole load; a timeout is returned as a value rather than
-                    // thrown, so the completion handler sees it in tsk.Result.
-                    bool b = Task.WaitAll(lTasks.ToArray(), Timeout);
+                    // thrown, so the completion handler sees it in tsk.Result. A cancel ends the
+                    // wait at once, returned below as an OperationCanceledException.
+                    bool b = Task.WaitAll(lTasks.ToArray(), Timeout, cts.Token);
                     if (!b)
                         return new TimeoutException("Timeout Loading Chain");
                 }
@@ -877,8 +881,10 @@ namespace MarketDataEngine
                     // only process even numbers when doing calls
                     if (count % 2 == 0 && root.OptionType == (int)OptionSide.Put)
                         continue;
+                    // a call where a put was due: the call before had no put, so this call
+                    // starts the next pair
                     if (count % 2 != 0 && root.OptionType == (int)OptionSide.Call)
-                        continue;
+                        ++count;
                     ++count;
                     
                     // Only standard contracts with no deliverable are added, and a symbol already

@@ -102,22 +102,24 @@ namespace MarketDataEngine
 
                 // Process every row in the complex.
                 OptionsChainStruct OCS = new OptionsChainStruct();
-                // The pairing assumes each put is immediately followed by the call at the same
-                // strike. A call adds the struct that the most recent put started.
+                double putStrike = double.NaN;
+                // Each put comes before the call at the same strike. A call adds the struct that
+                // the most recent put started, when that put was at its strike.
                 foreach (PositionsDataSet.OptionsRow row in rows)
                 {
                     // catch and eliminate missing bid/asks.
                     if (row.IsBidNull() || row.IsAskNull())
-                        return 0.0;
+                        continue;
 
                     if (row.OTYPE != 1) // put
                     {
                         OCS = new OptionsChainStruct();
+                        putStrike = row.STRIKE;
                         OCS.SetStrike(row.STRIKE);
                         OCS.SetPutBid(row.Bid);
                         OCS.SetPutAsk(row.Ask);
                     }
-                    else if (row.OTYPE != -1) // call
+                    else if (row.OTYPE != -1 && row.STRIKE == putStrike) // call
                     {
                         OCS.SetCallBid(row.Bid);
                         OCS.SetCallAsk(row.Ask);
@@ -126,6 +128,10 @@ namespace MarketDataEngine
                         data[i].Add(OCS);
                     }
                 }
+
+                // no quoted pair in this expiry yet
+                if (data[i].Count == 0)
+                    return 0.0;
             }
 
         

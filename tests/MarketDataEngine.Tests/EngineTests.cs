@@ -62,7 +62,8 @@ namespace MarketDataEngine.Tests
                 Assert.Equal(100.27, history[0].CLOSE);
                 Assert.Equal(100.0, history[29].CLOSE);
 
-                // 13 strikes of calls and puts at 3 expirations; the contract with a deliverable is left out.
+                // 13 strikes of calls and puts at 3 expirations; the contract with a deliverable, a call
+                // without a put, is left out and costs no option after it.
                 Assert.Equal(78, c.DataSet.Options.Count(o => o.USYMBOL == "XYZ"));
                 Assert.DoesNotContain(c.DataSet.Options, o => o.STRIKE == 135);
                 PositionsDataSet.OptionsRow monthly = c.Option(24, OptionType.Put, 95);
@@ -140,7 +141,8 @@ namespace MarketDataEngine.Tests
                 PositionsDataSet.OptionsRow call = c.Option(24, OptionType.Call, 100);
                 PositionsDataSet.OptionsRow shortCall = c.Option(24, OptionType.Call, 105);
                 PositionsDataSet.OptionsRow put = c.Option(24, OptionType.Put, 105);
-                PositionsDataSet.OptionsRow unquoted = c.Option(3, OptionType.Call, 100);
+                // Unquoted and in an expiration that the VIX uses: the VIX does without it.
+                PositionsDataSet.OptionsRow unquoted = c.Option(24, OptionType.Put, 70);
                 Spread spread = new Spread();
                 spread.Legs.Add(new Spread.Leg(InstrumentType.Option, call, 1));
                 spread.Legs.Add(new Spread.Leg(InstrumentType.Option, shortCall, -1));
@@ -208,12 +210,27 @@ namespace MarketDataEngine.Tests
                 Exception refused = Record.Exception(() => UiThread.Invoke(() => c.Engine.RecalculateManually()));
                 Assert.Equal("Engine must be stopped first", refused.Message);
 
-                // A long interval first, so no pass is pending when the timer stops.
-                UiThread.Invoke(() => c.Engine.TimerInterval = 60000);
-                Thread.Sleep(300);
+                // A reader that stops the engine in a pass: no pass follows.
+                int passes = 0;
+                EventHandler stopper = (sender, e) =>
+                {
+                    if (Interlocked.Increment(ref passes) == 1)
+                        c.Engine.Stop();
+                };
+                UiThread.Invoke(() => c.Engine.TimerInterval = 100);
+                MarketDataReader.Ticked += stopper;
+                try
+                {
+                    Assert.True(UiThread.WaitUntil(() => passes > 0));
+                    Thread.Sleep(500);
+                    Assert.Equal(1, passes);
+                }
+                finally
+                {
+                    MarketDataReader.Ticked -= stopper;
+                }
                 UiThread.Invoke(() =>
                 {
-                    c.Engine.Stop();
                     foreach (PositionsDataSet.OptionsRow o in c.DataSet.Options)
                         o.SetTVNull();
                     c.Engine.RecalculateManually();
@@ -228,12 +245,11 @@ namespace MarketDataEngine.Tests
             using (Client c = new Client())
             {
                 c.Load("XYZ");
-                c.SubscribeChain("XYZ");
                 PositionsDataSet.OptionsRow call = c.Option(24, OptionType.Call, 100);
+                PositionsDataSet.OptionsRow unquoted = c.Option(24, OptionType.Call, 110);
+                c.SubscribeChain("XYZ", unquoted.SYMBOL);
                 Assert.True(UiThread.WaitUntil(() => !call.IsNull("Volatility")));
 
-                Spread spread = new Spread();
-                spread.Legs.Add(new Spread.Leg(InstrumentType.Option, call, 1));
                 BlockingCollection<Engine.GraphCompletedEventArgs> graphs = new BlockingCollection<Engine.GraphCompletedEventArgs>();
                 int uiThread = 0, handlerThread = -1;
                 UiThread.Invoke(() =>
@@ -245,11 +261,19 @@ namespace MarketDataEngine.Tests
                         graphs.Add(e);
                     };
                     c.Engine.GraphCalculator.OptionVolatilityType = OptionVolatilityTypeId.DerivedFromOptionModel;
-                    c.Engine.CalculateGraphAsynch(new[] { DateTime.Now, call.SETTLEMENT }, new[] { spread }, "tag");
                 });
-                Engine.GraphCompletedEventArgs graph;
-                Assert.True(graphs.TryTake(out graph, 15000));
-                Assert.Null(graph.Error);
+                Func<PositionsDataSet.OptionsRow[], Engine.GraphCompletedEventArgs> graphOf = longLegs =>
+                {
+                    Spread spread = new Spread();
+                    foreach (PositionsDataSet.OptionsRow leg in longLegs)
+                        spread.Legs.Add(new Spread.Leg(InstrumentType.Option, leg, 1));
+                    UiThread.Invoke(() => c.Engine.CalculateGraphAsynch(new[] { DateTime.Now, call.SETTLEMENT }, new[] { spread }, "tag"));
+                    Engine.GraphCompletedEventArgs e;
+                    Assert.True(graphs.TryTake(out e, 15000));
+                    Assert.Null(e.Error);
+                    return e;
+                };
+                Engine.GraphCompletedEventArgs graph = graphOf(new[] { call });
                 Assert.Equal("tag", graph.Tag);
                 Assert.Equal(uiThread, handlerThread);
 
@@ -258,6 +282,20 @@ namespace MarketDataEngine.Tests
                 // At settlement the call is worth its intrinsic value, per contract of 100.
                 Assert.Equal((20 - call.Ask) * 100, graph.Data.FindY(120, 1), 1e-1);
                 Assert.Equal(-call.Ask * 100, graph.Data.FindY(80, 1), 1e-1);
+
+                // A leg without an implied volatility yet: no graph rather than one priced at another's.
+                Assert.Null(graphOf(new[] { unquoted, call }).Data);
+
+                // At a fixed volatility it is priced, but a leg without a quote leaves the spread no P&L.
+                c.Engine.GraphCalculator.OptionVolatilityType = OptionVolatilityTypeId.FixedPerEntireComplex;
+                c.Engine.GraphCalculator.FixedVolatilityValue = 0.25;
+                Assert.Equal(0, graphOf(new[] { unquoted, call }).Data.FindY(120, 1));
+
+                // The binomial model exercises an American put deep in the money now, for its value at settlement.
+                c.Engine.GraphCalculator.Model = PricingModelId.Binomial;
+                c.Engine.GraphCalculator.InterestRate = 0.05;
+                graph = graphOf(new[] { c.Option(24, OptionType.Put, 105) });
+                Assert.Equal(graph.Data.FindY(80, 1), graph.Data.FindY(80, 0), 1e-1);
             }
         }
     }
