@@ -282,8 +282,8 @@ namespace MarketDataEngine
             else if (ps == AmPmSettled.AM)
                 OCS.OptionSettlesAMPM = (int)OptionSettlementTimes.AM;
 
-            // OTYPE 1 is a call; any other value prices as a put.
-            OCS.OptionType = (@or.OTYPE == 1) ? (int)OptionTypes.CSTR : (int)OptionTypes.PSTR;
+            // Any OTYPE other than a call prices as a put.
+            OCS.OptionType = (@or.OTYPE == (int)OptionType.Call) ? (int)OptionTypes.CSTR : (int)OptionTypes.PSTR;
 
             OCS.ExpirationDate = @or.SETTLEMENT;
             OCS.StrikePrice = @or.STRIKE; // already in dollar

@@ -371,7 +371,7 @@ namespace MarketDataEngine
             else if(am_pm == AmPmSettled.PM)
                 OCS.OptionSettlesAMPM = OptionsComplex2010.Constants.OC_AMPM_SETTLES_PM;
 
-            OCS.OptionType = (or.OTYPE == 1) ? OptionsComplex2010.Constants.OC_TYPE_CALL 
+            OCS.OptionType = (or.OTYPE == (int)OptionType.Call) ? OptionsComplex2010.Constants.OC_TYPE_CALL 
                                               : OptionsComplex2010.Constants.OC_TYPE_PUT;
 
             OCS.ExpirationDate = or.SETTLEMENT;

@@ -111,7 +111,7 @@ namespace MarketDataEngine
                     if (row.IsBidNull() || row.IsAskNull())
                         continue;
 
-                    if (row.OTYPE != 1) // put
+                    if (row.OTYPE != (int)OptionType.Call) // put
                     {
                         OCS = new OptionsChainStruct();
                         putStrike = row.STRIKE;
@@ -119,7 +119,7 @@ namespace MarketDataEngine
                         OCS.SetPutBid(row.Bid);
                         OCS.SetPutAsk(row.Ask);
                     }
-                    else if (row.OTYPE != -1 && row.STRIKE == putStrike) // call
+                    else if (row.OTYPE != (int)OptionType.Put && row.STRIKE == putStrike) // call
                     {
                         OCS.SetCallBid(row.Bid);
                         OCS.SetCallAsk(row.Ask);
