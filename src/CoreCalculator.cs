@@ -21,8 +21,7 @@ namespace MarketDataEngine
         double _interestRate;
         PricingModelId _model;
         double _stockPrice;
-        object bEnabled = false;
-        // bEnabled is replaced on each change, so it can't be the lock itself.
+        bool bEnabled = false;
         readonly object _enabledLock = new object();
         PositionsDataSet dataSet;
         SynchronizationContext m_outputSynchContext = null;
@@ -62,7 +61,7 @@ namespace MarketDataEngine
                 object stockValue;
 
                 // After Stop, Ticks do nothing until Start is called again.
-                if ((bool)bEnabled)
+                if (bEnabled)
                 {
                     stockValue = GetStockValue(symbol, "Last");
 
@@ -258,42 +257,41 @@ namespace MarketDataEngine
             OCS.AssetType = (int)AssetTypes.Equity;
         }
 
-        private static void _copyOptionAttributes(PositionsDataSet.OptionsRow @or, ref OptionsComplexStruct OCS)
+        private static void _copyOptionAttributes(PositionsDataSet.OptionsRow or, ref OptionsComplexStruct OCS)
         {
-            ExpirationStyle ops = (ExpirationStyle)@or.EXPIRATIONSTYLE;
+            ExpirationStyle style = (ExpirationStyle)or.EXPIRATIONSTYLE;
 
             // American is checked first, so a style with both flags set prices as American.
-            if ((ops & ExpirationStyle.American) != 0)
+            if ((style & ExpirationStyle.American) != 0)
                 OCS.OptionStyle = (int)OptionStyles.American;
-            else if ((ops & ExpirationStyle.European) != 0)
+            else if ((style & ExpirationStyle.European) != 0)
                 OCS.OptionStyle = (int)OptionStyles.European;
 
-            ExpiryType ot = (ExpiryType)@or.EXPIRYTYPE;
-            if (ot == ExpiryType.Weekly)
+            ExpiryType expiry = (ExpiryType)or.EXPIRYTYPE;
+            if (expiry == ExpiryType.Weekly)
                 OCS.OptionTerm = (int)OptionTerms.Weekly;
-            else if (ot == ExpiryType.Short_Term)
+            else if (expiry == ExpiryType.Short_Term)
                 OCS.OptionTerm = (int)OptionTerms.Standard;
-            else if (ot == ExpiryType.Long_Term)
+            else if (expiry == ExpiryType.Long_Term)
                 OCS.OptionTerm = (int)OptionTerms.LEAP;            
             
-            AmPmSettled ps = (AmPmSettled)@or.AmPmSettled;
-            if (ps == AmPmSettled.PM)
+            AmPmSettled am_pm = (AmPmSettled)or.AmPmSettled;
+            if (am_pm == AmPmSettled.PM)
                 OCS.OptionSettlesAMPM = (int)OptionSettlementTimes.PM;
-            else if (ps == AmPmSettled.AM)
+            else if (am_pm == AmPmSettled.AM)
                 OCS.OptionSettlesAMPM = (int)OptionSettlementTimes.AM;
 
             // Any OTYPE other than a call prices as a put.
-            OCS.OptionType = (@or.OTYPE == (int)OptionType.Call) ? (int)OptionTypes.CSTR : (int)OptionTypes.PSTR;
+            OCS.OptionType = (or.OTYPE == (int)OptionType.Call) ? (int)OptionTypes.CSTR : (int)OptionTypes.PSTR;
 
-            OCS.ExpirationDate = @or.SETTLEMENT;
-            OCS.StrikePrice = @or.STRIKE; // already in dollar
+            OCS.ExpirationDate = or.SETTLEMENT;
+            OCS.StrikePrice = or.STRIKE; // already in dollar
         }
 
         private void _setModelType(ref OptionsComplexStruct OCS)
         {
-            PricingModelId modelID = Model;
             // Only Binomial sets ModelType; any other model keeps whatever default the struct has.
-            if (modelID == PricingModelId.Binomial)
+            if (Model == PricingModelId.Binomial)
             {
                 OCS.ModelType = (int)ModelTypes.Binomial;
             }

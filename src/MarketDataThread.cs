@@ -26,7 +26,7 @@ namespace MarketDataEngine
         // The one-shot timer is disabled from each elapse until it is re-armed, so its Enabled
         // doesn't tell whether StopTimer was called.
         private bool _stopped = false;
-        public int TimerInterval { get { return (int)_timer.Interval; } set { _timer.Interval = (double)value; } }
+        public int TimerInterval { get { return (int)_timer.Interval; } set { _timer.Interval = value; } }
 
         TaskScheduler _tskScheduler;
 
@@ -61,7 +61,7 @@ namespace MarketDataEngine
             _timer = new System.Timers.Timer(1000);
             // Marshals Elapsed through the hidden window, so the handler runs on the market data
             // thread and not on a pool thread.
-            _timer.SynchronizingObject = (ISynchronizeInvoke)_ctl;
+            _timer.SynchronizingObject = _ctl;
             // One-shot timer, re-armed after each handler, so a slow calculation delays the next
             // tick instead of stacking ticks.
             _timer.AutoReset = false;

@@ -674,7 +674,7 @@ namespace MarketDataEngine
             try
             {
                 string sQuery = String.Format(@"366=""1"" AND 190=""{0}"" AND 209=""{1}"" AND 382=""{2}"" AND 381=""{3}"" AND 433=""{4}"" AND 511=""US""",
-                    s.Category, s.Name, ProximityOnStrikes, NumExpirations, (int)0x02);
+                    s.Category, s.Name, ProximityOnStrikes, NumExpirations, 0x02);
                 return mdp.SearchSymbols(sQuery);
             }
             catch (Exception ex)
