@@ -10,7 +10,8 @@ using Xunit;
 namespace MarketDataEngine.Tests
 {
     /// <summary>
-    /// One test a job, through Engine as a client uses it, on the stand-in's sample data.
+    /// The engine's features, one test each, through Engine as a client uses it, on the stand-in's
+    /// sample data.
     /// </summary>
     public class EngineTests
     {

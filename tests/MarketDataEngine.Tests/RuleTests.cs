@@ -9,7 +9,7 @@ using Xunit;
 namespace MarketDataEngine.Tests
 {
     /// <summary>
-    /// The rules the jobs rest on: pricing, implied volatility, the indicators, settlement and graph look-up.
+    /// The rules the engine rests on: pricing, implied volatility, the indicators, settlement and graph look-up.
     /// </summary>
     public class RuleTests
     {
